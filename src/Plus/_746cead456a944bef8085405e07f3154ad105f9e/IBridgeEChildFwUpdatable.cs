@@ -1,0 +1,15 @@
+using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update.BridgeEUpdater;
+using System;
+using System.Threading.Tasks;
+
+namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e 
+{
+    public interface IBridgeEChildFwUpdatable 
+    {
+        /// <summary>
+        /// callback receives progress as a double. The task result reports whether the child update
+        /// succeeded.
+        /// </summary>
+        Task<bool> UpdateFw(UpdateParameters parameters, Action<double> callback);
+    }
+}
