@@ -243,7 +243,7 @@ namespace FwUpdateTool
             // runs against the dongle at a time.
             lock (_bridgeEDeviceLock)
             {
-                if (!CreateBridgeEHardwareService().GetDeviceInformation(deviceInstancePath, reportId, NativeApiFunction.ProductCode.BridgeE, out SytemexPlusDeviceInformation information))
+                if (!CreateBridgeEHardwareService().GetDeviceInformation(deviceInstancePath, reportId, NativeApiFunction.ProductCode.Telink_M_ER_10, out SytemexPlusDeviceInformation information))
                 {
                     return false;
                 }

@@ -27,7 +27,11 @@ namespace FwUpdateTool.Controls
         Info,
         UpdateAvailable,
         Duplicate,
-        LowBattery
+        LowBattery,
+        // Dimmed cards: the painters draw the logo at reduced opacity, and the card shows no
+        // notice icon.
+        Muted,
+        NotConnected
     }
 
     public enum DeviceStatusCardLayoutMode

@@ -48,18 +48,23 @@ static overlay_entry overlay[64];
 static int overlay_count;
 static struct stat loaded_stat;
 static int loaded_ok;
+static char loaded_name[FWSTUB_PATH_MAX];
+static int started;
 
-/* What the watcher thread last reported, to find arrivals, removals and child changes. */
-static char reported_paths[FWSTUB_MAX_DEVICES][FWSTUB_PATH_MAX];
-static int reported_count;
-static struct
+/* Changes found by each re-read, in order, until the watcher thread reports them. */
+typedef struct
 {
-    char dongle[FWSTUB_PATH_MAX];
+    int is_child;
+    int present;               /* arrived, or connected */
+    char path[FWSTUB_PATH_MAX]; /* the device, or the dongle of the child */
     uint8_t addr_type;
     uint8_t mac[6];
-    int connected;
-} reported_children[FWSTUB_MAX_DEVICES * FWSTUB_MAX_CHILDREN];
-static int reported_child_count;
+} change_event;
+
+static change_event events[256];
+static int event_count;
+static fwstub_device previous[FWSTUB_MAX_DEVICES];
+static int previous_count;
 
 static const char *devices_file(void)
 {
@@ -246,11 +251,21 @@ static void apply_overlay(fwstub_device *device, fwstub_child *child)
         *(child ? &child->session : &device->session) = entry->session;
 }
 
+static void read_devices(FILE *file, const char *path);
+static void find_changes(void);
+
 static void reload_if_changed(void)
 {
     struct stat st;
     const char *path = devices_file();
     int exists = stat(path, &st) == 0;
+    /* Another devices file is another set of devices: what was flashed or set before is gone. */
+    if (strcmp(loaded_name, path))
+    {
+        snprintf(loaded_name, sizeof(loaded_name), "%s", path);
+        overlay_count = 0;
+        loaded_ok = !exists;
+    }
     if (loaded_ok == exists && (!exists || (st.st_mtim.tv_sec == loaded_stat.st_mtim.tv_sec &&
                                             st.st_mtim.tv_nsec == loaded_stat.st_mtim.tv_nsec &&
                                             st.st_size == loaded_stat.st_size && st.st_ino == loaded_stat.st_ino)))
@@ -259,10 +274,74 @@ static void reload_if_changed(void)
     FILE *file = exists ? fopen(path, "r") : NULL;
     loaded_ok = exists;
     loaded_stat = st;
+    memcpy(previous, devices, sizeof(devices[0]) * device_count);
+    previous_count = device_count;
     device_count = 0;
-    if (!file)
-        return;
+    if (file)
+    {
+        read_devices(file, path);
+        fclose(file);
+    }
+    if (started)
+        find_changes();
+}
 
+static void push_event(int is_child, int present, const char *path, const fwstub_child *child)
+{
+    if (event_count == (int)(sizeof(events) / sizeof(events[0])))
+        return;
+    change_event *event = &events[event_count++];
+    event->is_child = is_child;
+    event->present = present;
+    snprintf(event->path, sizeof(event->path), "%.*s", (int)sizeof(event->path) - 1, path);
+    if (child)
+    {
+        event->addr_type = child->addr_type;
+        memcpy(event->mac, child->mac, 6);
+    }
+}
+
+static const fwstub_device *find_in(const fwstub_device *table, int count, const char *path)
+{
+    for (int d = 0; d < count; d++)
+        if (fwstub_strcaseeq(table[d].path, path))
+            return &table[d];
+    return NULL;
+}
+
+static int child_connected(const fwstub_device *dongle, const fwstub_child *child)
+{
+    for (int c = 0; dongle && c < dongle->child_count; c++)
+        if (!memcmp(dongle->children[c].mac, child->mac, 6))
+            return dongle->children[c].connected;
+    return 0;
+}
+
+/* Removals and disconnections first, then arrivals and connections, as the file now stands. */
+static void find_changes(void)
+{
+    for (int d = 0; d < previous_count; d++)
+    {
+        const fwstub_device *now = find_in(devices, device_count, previous[d].path);
+        for (int c = 0; c < previous[d].child_count; c++)
+            if (previous[d].children[c].connected && !child_connected(now, &previous[d].children[c]))
+                push_event(1, 0, previous[d].path, &previous[d].children[c]);
+        if (!now)
+            push_event(0, 0, previous[d].path, NULL);
+    }
+    for (int d = 0; d < device_count; d++)
+    {
+        const fwstub_device *before = find_in(previous, previous_count, devices[d].path);
+        if (!before)
+            push_event(0, 1, devices[d].path, NULL);
+        for (int c = 0; c < devices[d].child_count; c++)
+            if (devices[d].children[c].connected && !child_connected(before, &devices[d].children[c]))
+                push_event(1, 1, devices[d].path, &devices[d].children[c]);
+    }
+}
+
+static void read_devices(FILE *file, const char *path)
+{
     char line[4096];
     int number = 0;
     while (fgets(line, sizeof(line), file))
@@ -281,112 +360,38 @@ static void reload_if_changed(void)
         for (int c = 0; c < device->child_count; c++)
             apply_overlay(device, &device->children[c]);
     }
-    fclose(file);
 }
 
-/* The watcher: re-reads the file and reports what changed since its last report. */
+/* The watcher: re-reads the file when it changes and reports each change, without the lock. */
 static void *watch_thread(void *unused)
 {
     (void)unused;
+    static change_event pending[sizeof(events) / sizeof(events[0])];
     for (;;)
     {
-        char arrived[FWSTUB_MAX_DEVICES][FWSTUB_PATH_MAX], removed[FWSTUB_MAX_DEVICES][FWSTUB_PATH_MAX];
-        int arrived_count = 0, removed_count = 0;
-        struct
-        {
-            char dongle[FWSTUB_PATH_MAX];
-            uint8_t addr_type, mac[6];
-            int connected;
-        } changes[FWSTUB_MAX_DEVICES * FWSTUB_MAX_CHILDREN];
-        int change_count = 0;
-
         fwstub_lock();
-        for (int r = 0; r < reported_count; r++)
-            if (!fwstub_find_path(reported_paths[r]))
-                strcpy(removed[removed_count++], reported_paths[r]);
-        for (int d = 0; d < device_count; d++)
-        {
-            int known = 0;
-            for (int r = 0; r < reported_count && !known; r++)
-                known = fwstub_strcaseeq(reported_paths[r], devices[d].path);
-            if (!known)
-                strcpy(arrived[arrived_count++], devices[d].path);
-        }
-        /* Child flags: a child seen before on the same dongle whose flag flipped, or a new child. */
-        int new_child_count = 0;
-        typeof(reported_children) now;
-        for (int d = 0; d < device_count; d++)
-            for (int c = 0; c < devices[d].child_count; c++)
-            {
-                fwstub_child *child = &devices[d].children[c];
-                int was = 0;
-                for (int r = 0; r < reported_child_count; r++)
-                    if (fwstub_strcaseeq(reported_children[r].dongle, devices[d].path) &&
-                        !memcmp(reported_children[r].mac, child->mac, 6))
-                        was = reported_children[r].connected;
-                if (was != child->connected)
-                {
-                    strcpy(changes[change_count].dongle, devices[d].path);
-                    changes[change_count].addr_type = child->addr_type;
-                    memcpy(changes[change_count].mac, child->mac, 6);
-                    changes[change_count++].connected = child->connected;
-                }
-                strcpy(now[new_child_count].dongle, devices[d].path);
-                now[new_child_count].addr_type = child->addr_type;
-                memcpy(now[new_child_count].mac, child->mac, 6);
-                now[new_child_count++].connected = child->connected;
-            }
-        /* A connected child on a dongle that went away is reported disconnected. */
-        for (int r = 0; r < reported_child_count; r++)
-        {
-            int still = 0;
-            for (int n = 0; n < new_child_count && !still; n++)
-                still = fwstub_strcaseeq(now[n].dongle, reported_children[r].dongle) &&
-                        !memcmp(now[n].mac, reported_children[r].mac, 6);
-            if (!still && reported_children[r].connected)
-            {
-                strcpy(changes[change_count].dongle, reported_children[r].dongle);
-                changes[change_count].addr_type = reported_children[r].addr_type;
-                memcpy(changes[change_count].mac, reported_children[r].mac, 6);
-                changes[change_count++].connected = 0;
-            }
-        }
-        memcpy(reported_children, now, sizeof(now[0]) * new_child_count);
-        reported_child_count = new_child_count;
-        reported_count = device_count;
-        for (int d = 0; d < device_count; d++)
-            strcpy(reported_paths[d], devices[d].path);
+        int count = event_count;
+        memcpy(pending, events, sizeof(events[0]) * count);
+        event_count = 0;
         fwstub_unlock();
 
-        for (int i = 0; i < removed_count; i++)
-            fwstub_win32_presence_changed(removed[i], 0);
-        for (int i = 0; i < arrived_count; i++)
-            fwstub_win32_presence_changed(arrived[i], 1);
-        for (int i = 0; i < change_count; i++)
-            fwstub_plus_child_changed(changes[i].dongle, changes[i].addr_type, changes[i].mac, changes[i].connected);
+        for (int i = 0; i < count; i++)
+            if (pending[i].is_child)
+                fwstub_plus_child_changed(pending[i].path, pending[i].addr_type, pending[i].mac, pending[i].present);
+            else
+                fwstub_win32_presence_changed(pending[i].path, pending[i].present);
 
         usleep(100 * 1000);
     }
     return NULL;
 }
 
+/* The state at start is the baseline: nothing is reported for devices already there. */
 static void start(void)
 {
-    /* The first report is the state at start: nothing is announced for devices already there. */
     pthread_mutex_lock(&state_mutex);
     reload_if_changed();
-    reported_count = device_count;
-    for (int d = 0; d < device_count; d++)
-    {
-        strcpy(reported_paths[d], devices[d].path);
-        for (int c = 0; c < devices[d].child_count; c++)
-        {
-            strcpy(reported_children[reported_child_count].dongle, devices[d].path);
-            reported_children[reported_child_count].addr_type = devices[d].children[c].addr_type;
-            memcpy(reported_children[reported_child_count].mac, devices[d].children[c].mac, 6);
-            reported_children[reported_child_count++].connected = devices[d].children[c].connected;
-        }
-    }
+    started = 1;
     pthread_mutex_unlock(&state_mutex);
 
     pthread_t thread;

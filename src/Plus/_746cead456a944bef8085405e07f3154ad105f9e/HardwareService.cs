@@ -318,9 +318,9 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e
                 // Call native InitializeLink - it returns the bind information structure directly
                 bindInfo = NativeFunctionApi.InitializeLink(devicePtr, saveIndex, (ushort)productCode);
 
-                // Check if initialization failed (TransmissionType indicates failure)
-                // Struct has transmissionType enum, not errorCode field
-                if (bindInfo.transmissionType == TransmissionType.AccessError || bindInfo.transmissionType == TransmissionType.InvalidDevice)
+                // Check if initialization failed: a zero or negative transmission type or a zero id
+                // means no link was made.
+                if (bindInfo.transmissionType <= 0 || bindInfo.transmissionId == 0)
                 {
                     WriteError($"Failed to initialize link: {bindInfo.transmissionType}");
                     bindInfo = default;

@@ -1,4 +1,4 @@
-using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update.HidUpdater;
+using static FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update.HidUpdater;
 using System;
 using System.Threading.Tasks;
 

@@ -1,5 +1,3 @@
-using FwUpdateTool.NativeApi;
-using FwUpdateTool.NativeApi.Model;
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -17,7 +15,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update
         /// instance.
         /// </summary>
         private readonly UpdateApi updateApi;
-        private readonly INativeApi nativeApi = FwUpdateTool.NativeApi.NativeApiUpdate.Delegate.Instance;
+        private readonly INativeApi nativeApi = NativeApiUpdate.Delegate.Instance;
         /// <summary>
         /// Fixed width of a UUID text field in the native struct: 36 characters of a "D" GUID plus
         /// one terminating null.

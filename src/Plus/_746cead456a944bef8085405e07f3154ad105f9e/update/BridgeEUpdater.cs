@@ -1,5 +1,3 @@
-using FwUpdateTool.NativeApi;
-using FwUpdateTool.NativeApi.Model;
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
@@ -13,7 +11,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update
     {
         private readonly UpdateApi _updateApi;
         private readonly HidUpdater _hidUpdater;
-        private readonly INativeApi _nativeApi = FwUpdateTool.NativeApi.NativeApiUpdate.Delegate.Instance;
+        private readonly INativeApi _nativeApi = NativeApiUpdate.Delegate.Instance;
 
         public BridgeEUpdater(object? logger = null)
         {

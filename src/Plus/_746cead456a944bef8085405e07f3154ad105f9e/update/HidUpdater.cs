@@ -1,5 +1,3 @@
-using FwUpdateTool.NativeApi;
-using FwUpdateTool.NativeApi.Model;
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -13,7 +11,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update
     public sealed class HidUpdater
     {
         private readonly UpdateApi updateApi;
-        private readonly INativeApi nativeApi = FwUpdateTool.NativeApi.NativeApiUpdate.Delegate.Instance;
+        private readonly INativeApi nativeApi = NativeApiUpdate.Delegate.Instance;
 
         /// <summary>
         /// The logger argument is accepted but not stored.

@@ -124,7 +124,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update
                     var result = _update.OperateCmd(
                         devicePtr,
                         transmissionId,
-                        (ushort)NativeApiUpdate.Function.OtaGetFirmwareInfo,
+                        (ushort)NativeApiUpdate.Function.OtaFirmwareInfo,
                         infoPtr,
                         (UInt32)System.Runtime.InteropServices.Marshal.SizeOf<NativeApiUpdate.SytemexOtaFirmwareInfo>());
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
-using FwUpdateTool.Plus.eahp.v1;
 
 namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.eahp.v1
 {
@@ -58,9 +57,9 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.eahp.v1
         {
             return ConnectionMode switch
             {
-                EahpConnectionMode.Usb => 64,
-                EahpConnectionMode.Dongle => 64 - 11,
-                EahpConnectionMode.Bluetooth => 64 - 11,
+                EahpConnectionMode.HidOrHogp => 64,
+                EahpConnectionMode.BridgeE => 64 - 11,
+                EahpConnectionMode.BleService => 64 - 11,
                 _ => 64 - 11
             };
         }

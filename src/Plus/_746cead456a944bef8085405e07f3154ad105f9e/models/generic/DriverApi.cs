@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.eahp.v1;
 using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_er10;
 using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update;
-using NativeApiFunction = FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_er10.NativeApiFunction;
+using NativeApiFunction = FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.NativeApiFunction;
 
 namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.generic
 {

@@ -1,7 +1,7 @@
 using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.eahp.v1;
-using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update.BridgeEUpdater;
-using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update.BleUpdater;
-using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update.HidUpdater;
+using static FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update.BridgeEUpdater;
+using static FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update.BleUpdater;
+using static FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update.HidUpdater;
 
 namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.generic 
 {

@@ -116,7 +116,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
 
         public bool SetReadEventCallback(string deviceInstancePath, uint transmissionId, nint callback, uint callbackSize)
         {
-            return OperateCmd(deviceInstancePath, transmissionId, (ushort)NativeApiFunction.Function.SetReadEventCallback2, callback, callbackSize) == ElApiErrorCode.Success;
+            return OperateCmd(deviceInstancePath, transmissionId, (ushort)NativeApiFunction.Function.SetReadEventCallback, callback, callbackSize) == ElApiErrorCode.Success;
         }
 
         /// <summary>
@@ -178,9 +178,9 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
             deviceInfo = default;
 
             var structSize = System.Runtime.InteropServices.Marshal.SizeOf<NativeApiFunction.TelinkPairedDeviceInfo>();
-            // The buffer is the size of the struct, but byte 0 carries the index; the struct is
-            // then read from offset 1, so the native side must write it there.
-            var buffer = new byte[structSize];
+            // Byte 0 carries the index and the struct is read from offset 1, so the native side
+            // writes it there and the buffer holds one byte more than the struct.
+            var buffer = new byte[structSize + 1];
 
             // The index is truncated to a byte, so for example 256 becomes 0.
             buffer[0] = (byte)deviceIndex;
@@ -192,8 +192,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                 if (result != ElApiErrorCode.Success)
                     return false;
 
-                // Reads sizeof(struct) bytes starting one byte in, which is one byte past the end
-                // of the buffer.
+                // Reads sizeof(struct) bytes starting one byte in.
                 IntPtr structPtr = IntPtr.Add(pinnedBuffer.AddrOfPinnedObject(), 1);
                 deviceInfo = System.Runtime.InteropServices.Marshal.PtrToStructure<NativeApiFunction.TelinkPairedDeviceInfo>(structPtr);
                 return true;
@@ -239,7 +238,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                     var cmdResult = OperateCmd(
                         deviceInstancePath,
                         bindInfo.transmissionId,
-                        (ushort)NativeApiFunction.Function.OtaGetVersion,
+                        (ushort)NativeApiUpdate.Function.OtaGetVersion,
                         infoPtr,
                         (UInt32)System.Runtime.InteropServices.Marshal.SizeOf<SytemexPlusDeviceInformation>());
 

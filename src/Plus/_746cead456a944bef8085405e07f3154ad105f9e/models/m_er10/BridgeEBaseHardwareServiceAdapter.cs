@@ -30,11 +30,11 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
         internal HardwareService Owner => _owner;
 
         /// <inheritdoc />
-        public bool Initialize(string deviceInstancePath, byte reportId, NativeApiFunction.ProductCode productCode, out ShortBindInformation? bindInfo)
+        public bool Initialize(string deviceInstancePath, byte reportId, NativeApiFunction.ProductCode productCode, out ShortBindInformation bindInfo)
             => _owner.Initialize(deviceInstancePath, reportId, productCode, out bindInfo);
 
         /// <inheritdoc />
-        public bool GetDeviceInformation(string deviceInstancePath, byte reportId, NativeApiFunction.ProductCode productCode, out SytemexPlusDeviceInformation? result)
+        public bool GetDeviceInformation(string deviceInstancePath, byte reportId, NativeApiFunction.ProductCode productCode, out SytemexPlusDeviceInformation result)
             => _owner.GetDeviceInformation(deviceInstancePath, reportId, productCode, out result);
 
         /// <inheritdoc />

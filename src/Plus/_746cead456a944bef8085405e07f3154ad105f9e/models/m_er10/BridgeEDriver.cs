@@ -296,10 +296,10 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
             return bridgeEApiBase.DongleUnpair(deviceInstancePath, derivedContext.TransmissionId, deviceAddress);
         }
 
-        public bool GetDeviceInformation(string deviceInstancePath, byte reportId, NativeApiFunction.ProductCode productCode, out SytemexPlusDeviceInformation? result)
+        public bool GetDeviceInformation(string deviceInstancePath, byte reportId, NativeApiFunction.ProductCode productCode, out SytemexPlusDeviceInformation result)
             => bridgeEBaseService.GetDeviceInformation(deviceInstancePath, reportId, productCode, out result);
 
-        public bool Initialize(string deviceInstancePath, byte reportId, NativeApiFunction.ProductCode productCode, out ShortBindInformation? bindInfo)
+        public bool Initialize(string deviceInstancePath, byte reportId, NativeApiFunction.ProductCode productCode, out ShortBindInformation bindInfo)
             => bridgeEBaseService.Initialize(deviceInstancePath, reportId, productCode, out bindInfo);
 
         public bool Destroy(uint transmissionId)
@@ -323,9 +323,9 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
         public Task<bool> UnpairDeviceAsync(string macAddressString, NativeApiFunction.ProductCode productCode)
             => pairingController.UnpairDeviceAsync(macAddressString, productCode);
 
-        public bool GetDeviceInformation(string deviceInstancePath, byte reportId, out SytemexPlusDeviceInformation? result)
+        public bool GetDeviceInformation(string deviceInstancePath, byte reportId, out SytemexPlusDeviceInformation result)
         {
-            return GetDeviceInformation(deviceInstancePath, reportId, NativeApiFunction.ProductCode.ER10, out result);
+            return GetDeviceInformation(deviceInstancePath, reportId, NativeApiFunction.ProductCode.Telink_M_ER_10, out result);
         }
 
         /// <summary>

@@ -1,6 +1,6 @@
 using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.generic;
 using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_er10.pairing;
-using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update.BridgeEUpdater;
+using static FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update.BridgeEUpdater;
 using System;
 
 namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_er10 

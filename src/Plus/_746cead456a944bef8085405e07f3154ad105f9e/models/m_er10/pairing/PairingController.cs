@@ -1,5 +1,3 @@
-using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.infrastructure.m_er10.models.common;
-using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.interfaces;
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -299,7 +297,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                     _scanTimer = null;
                 }
 
-                if (!MacAddressHelper.TryParse(macAddressString, out var macBytes, allowColon: false))
+                if (!MacAddressHelper.TryParse(macAddressString, out var macBytes))
                 {
                     Log("Invalid MAC address format: " + macAddressString);
                     _isRunning = false;
@@ -390,7 +388,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                 StatusChanged?.Invoke(confirmMessage);
 
                 // Enter(またはButton1+2)完了まで待つ結果判定を後段に進めないことが目的。
-                if (!await pairingManager.WaitForKeypressCompletionAsync(maxWaitSeconds: 30))
+                if (!await pairingManager.WaitForKeypressCompletionAsync(timeoutSeconds: 30))
                 {
                     Log("Confirmation timeout");
                     StatusChanged?.Invoke(deviceType == PairingDeviceType.Keyboard ? "Enter timeout" : "Confirmation timeout");
@@ -448,7 +446,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                 int expectedDigit = pairingManager.GetPinDigitAt(digitIndex);
                 StatusChanged?.Invoke($"Enter digit {digitIndex + 1}/6: {expectedDigit}");
 
-                if (!await pairingManager.WaitForKeyboardDigitAsync(digitIndex, maxWaitSeconds: 30))
+                if (!await pairingManager.WaitForKeyboardDigitAsync(digitIndex, timeoutSeconds: 30))
                 {
                     Log($"Digit {digitIndex + 1} input failed");
                     StatusChanged?.Invoke("Keyboard input timeout/error");
@@ -480,7 +478,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
             {
                 StatusChanged?.Invoke($"Keypress: {12 - i}/12");
 
-                if (!await pairingManager.WaitForKeypressAsync(prevCount, maxWaitSeconds: 30))
+                if (!await pairingManager.WaitForKeypressAsync(prevCount, timeoutSeconds: 30))
                 {
                     Log($"TIMEOUT or ERROR");
                     StatusChanged?.Invoke("Keypress timeout");
@@ -501,7 +499,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                 return Task.FromResult(false);
             }
 
-            if (!MacAddressHelper.TryParse(macAddressString, out var macBytes, allowColon: false))
+            if (!MacAddressHelper.TryParse(macAddressString, out var macBytes))
             {
                 Log("Invalid MAC address format: " + macAddressString);
                 return Task.FromResult(false);
@@ -568,7 +566,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                 LogWithTag("SetupEventHandlers", $"Detected {detectedDevices.Count} device(s)");
                 foreach (var device in detectedDevices)
                 {
-                    LogWithTag("SetupEventHandlers", $"  - {MacAddressHelper.FormatMacAddress(device.MacAddress, includeColons: true, separator: ":")}");
+                    LogWithTag("SetupEventHandlers", $"  - {MacAddressHelper.FormatMacAddress(device.MacAddress, separator: ":")}");
                 }
             };
 
