@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace FwUpdateTool.Tests
+{
+    /// <summary>
+    /// Starts MainForm as Program does and drives it by its controls' names, pumping the test
+    /// thread's messages while it waits.
+    /// </summary>
+    internal sealed class MainFormDriver : IDisposable
+    {
+        private static readonly string[] Pages = { "pnlLanguage", "pnlReleaseNotes", "pnlPreparation", "pnlUpdating", "pnlComplete" };
+
+        private readonly System.Windows.Forms.Timer _dialogWatch = new System.Windows.Forms.Timer { Interval = 100 };
+        private readonly Queue<string> _dialogAnswers = new Queue<string>();
+
+        public MainFormDriver()
+        {
+            NativeDependencyLoader.Initialize();
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            Form = new MainForm();
+            Form.Show();
+            _dialogWatch.Tick += (sender, e) => AnswerOpenDialog();
+            _dialogWatch.Start();
+            Pump();
+        }
+
+        public MainForm Form { get; }
+
+        /// <summary>The messages of the dialogs answered so far, in order.</summary>
+        public List<string> DialogMessages { get; } = new List<string>();
+
+        public string Page => Pages.Single(name => Find<Control>(name).Visible).Substring(3);
+
+        public T Find<T>(string name) where T : Control
+        {
+            return (T)Form.Controls.Find(name, true).Single();
+        }
+
+        public void Click(string name)
+        {
+            Find<Button>(name).PerformClick();
+            Pump();
+        }
+
+        /// <summary>The next dialog the program shows is closed with this button (btnPrimary or btnSecondary).</summary>
+        public void AnswerNextDialog(string buttonName)
+        {
+            _dialogAnswers.Enqueue(buttonName);
+        }
+
+        public bool PumpUntil(Func<bool> condition, int timeoutMs = 15000)
+        {
+            return DevicesFile.WaitFor(() =>
+            {
+                Application.DoEvents();
+                return condition();
+            }, timeoutMs);
+        }
+
+        public void Pump()
+        {
+            PumpUntil(() => false, 200);
+        }
+
+        private void AnswerOpenDialog()
+        {
+            Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && form != Form);
+            if (dialog == null || _dialogAnswers.Count == 0)
+            {
+                return;
+            }
+
+            Control message = dialog.Controls.Find("lblMessage", true).FirstOrDefault();
+            DialogMessages.Add(message?.Text ?? dialog.Text);
+            ((Button)dialog.Controls.Find(_dialogAnswers.Dequeue(), true).Single()).PerformClick();
+        }
+
+        public void Dispose()
+        {
+            _dialogWatch.Dispose();
+            if (!Form.IsDisposed)
+            {
+                Form.Close();
+            }
+
+            Form.Dispose();
+            Pump();
+        }
+    }
+}
