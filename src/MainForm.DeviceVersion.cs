@@ -151,7 +151,7 @@ namespace FwUpdateTool
                 // Waits out the rest of the 1000 ms after the child last connected. For example, a
                 // child connected 400 ms ago waits 600 ms, and one connected over 1000 ms ago does
                 // not wait.
-                int remainingDelayMs = BridgeEReconnectInfoDelayMs - (int)elapsed.TotalMilliseconds;
+                int remainingDelayMs = BridgeEReconnectInfoDelayMs - (int)Math.Min(elapsed.TotalMilliseconds, BridgeEReconnectInfoDelayMs);
                 if (remainingDelayMs > 0)
                 {
                     try
