@@ -44,46 +44,9 @@ namespace FwUpdateTool.Controls
             graphics.SmoothingMode = SmoothingMode.AntiAlias;
             graphics.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
 
-            DrawLogo(graphics, bounds, state);
+            // The logo or title slot of the main card, centred: no icons share the row.
+            MainCardPainter.DrawLogo(graphics, state, Math.Max(0f, (bounds.Width - LogoWidth) / 2f));
             DrawVersionText(graphics, bounds, state);
-        }
-
-        /// <summary>
-        /// A logo image is fitted into an 84 x 32 slot centred in the header; without one the
-        /// device title is drawn across the whole header width, since no icons share the row.
-        /// </summary>
-        private static void DrawLogo(Graphics graphics, Rectangle bounds, DeviceCardPaintState state)
-        {
-            if (state.LogoImage != null)
-            {
-                graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
-                float left = Math.Max(0f, (bounds.Width - LogoWidth) / 2f);
-                DrawLogoImage(
-                    graphics,
-                    state.LogoImage,
-                    GetImageFitRectangle(state.LogoImage, new RectangleF(left, 0f, LogoWidth, HeaderHeight)),
-                    GetMutedImageOpacity(state.NoticeStyle));
-                return;
-            }
-
-            if (String.IsNullOrWhiteSpace(state.DeviceTitle))
-            {
-                return;
-            }
-
-            using (var font = new Font("Yu Gothic UI", 9f, FontStyle.Bold, GraphicsUnit.Point, 128))
-            using (var brush = new SolidBrush(state.HeaderForeColor))
-            using (var layout = new StringFormat
-            {
-                Alignment = StringAlignment.Center,
-                LineAlignment = StringAlignment.Center,
-                Trimming = StringTrimming.EllipsisCharacter,
-                FormatFlags = StringFormatFlags.NoWrap
-            })
-            {
-                graphics.DrawString(state.DeviceTitle, font, brush, new RectangleF(0f, 0f, bounds.Width, HeaderHeight), layout);
-            }
         }
 
         /// <summary>

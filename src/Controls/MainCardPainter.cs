@@ -142,7 +142,7 @@ namespace FwUpdateTool.Controls
         /// A logo image takes priority; the device title text is the fallback, and with neither the
         /// logo slot is left blank but its width is still reserved.
         /// </summary>
-        private static void DrawLogo(Graphics graphics, DeviceCardPaintState state, float left)
+        internal static void DrawLogo(Graphics graphics, DeviceCardPaintState state, float left)
         {
             if (state.LogoImage != null)
             {
