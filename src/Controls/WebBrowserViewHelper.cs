@@ -76,6 +76,14 @@ namespace FwUpdateTool.Controls
 
             // Set before the attempt so a failing warm-up is never retried.
             _isWarmedUp = true;
+            // Mono has no engine to warm, and disposing a browser there shuts its null engine down
+            // for the browsers not yet shown, whose Refresh then throws when a dialog disables the
+            // form.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                return;
+            }
+
             try
             {
                 using (var warmUp = new WebBrowser
