@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using FwUpdateTool.Properties;
 
 namespace FwUpdateTool.Tests
 {
@@ -12,6 +14,8 @@ namespace FwUpdateTool.Tests
     /// </summary>
     internal sealed class MainFormDriver : IDisposable
     {
+        public const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+
         private static readonly string[] Pages = { "pnlLanguage", "pnlReleaseNotes", "pnlPreparation", "pnlUpdating", "pnlComplete" };
 
         private readonly System.Windows.Forms.Timer _dialogWatch = new System.Windows.Forms.Timer { Interval = 100 };
@@ -77,6 +81,18 @@ namespace FwUpdateTool.Tests
             Control message = dialog.Controls.Find("lblMessage", true).FirstOrDefault();
             DialogMessages.Add(message?.Text ?? dialog.Text);
             ((Button)dialog.Controls.Find(_dialogAnswers.Dequeue(), true).Single()).PerformClick();
+        }
+
+        /// <summary>A text in the language the program starts in (English unless the UI culture is Japanese).</summary>
+        public static string Text(string key)
+        {
+            return ResourceCatalog.GetLocalizedText(key, System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName != "ja");
+        }
+
+        /// <summary>Calls one of MainForm's own private methods, as the program would reach it.</summary>
+        public static object Invoke(object form, string method, params object[] arguments)
+        {
+            return typeof(MainForm).GetMethod(method, Private).Invoke(form, arguments);
         }
 
         public void Dispose()

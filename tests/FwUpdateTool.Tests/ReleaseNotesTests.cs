@@ -8,12 +8,12 @@ using FwUpdateTool.Controls;
 using FwUpdateTool.Properties;
 using Xunit;
 
+using static FwUpdateTool.Tests.MainFormDriver;
+
 namespace FwUpdateTool.Tests
 {
     public class ReleaseNotesTests
     {
-        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
         [Fact]
         public void WithoutAssistantNextGoesStraightToPreparation()
         {
@@ -159,16 +159,6 @@ namespace FwUpdateTool.Tests
             driver.Click("btnNext");
             Assert.Equal("ReleaseNotes", driver.Page);
             return driver;
-        }
-
-        private static string Text(string key)
-        {
-            return ResourceCatalog.GetLocalizedText(key, System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName != "ja");
-        }
-
-        private static object Invoke(object form, string method, params object[] arguments)
-        {
-            return typeof(MainForm).GetMethod(method, Private).Invoke(form, arguments);
         }
 
         /// <summary>
