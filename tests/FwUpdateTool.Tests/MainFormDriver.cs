@@ -24,6 +24,11 @@ namespace FwUpdateTool.Tests
         public MainFormDriver()
         {
             NativeDependencyLoader.Initialize();
+            // Mono's WindowsFormsSynchronizationContext posts through one static control, bound to the
+            // thread that first made it; xunit moves tests between threads, so it is made on this one.
+            var invokeControl = new Control();
+            invokeControl.CreateControl();
+            typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", Private)?.SetValue(null, invokeControl);
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Form = new MainForm();
             Form.Show();
