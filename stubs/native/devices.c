@@ -12,6 +12,7 @@
  *   battery  level 0-100, or "none"
  *   mac      a Bridge E dongle's own MAC
  *   child    a dongle's paired child: addrType,MAC,VID,PID,connected(0/1),X.Y.Z,battery|none
+ *   refuse   1: the device refuses firmware transfers (a dongle also those to its children)
  */
 #define _GNU_SOURCE
 #include "fwstub.h"
@@ -201,6 +202,8 @@ static int parse_line(char *line, fwstub_device *device)
         }
         else if (!strcmp(key, "mac"))
             ok = device->has_mac = parse_mac(value, device->mac);
+        else if (!strcmp(key, "refuse"))
+            device->refuse = strcmp(value, "0") != 0;
         else if (!strcmp(key, "child"))
             ok = device->child_count < FWSTUB_MAX_CHILDREN &&
                  parse_child(value, &device->children[device->child_count++]);

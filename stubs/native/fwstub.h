@@ -37,6 +37,7 @@ typedef struct
     int child_count;
     fwstub_child children[FWSTUB_MAX_CHILDREN];
     uint32_t session;
+    int refuse;                /* firmware transfers fail */
 } fwstub_device;
 
 /* Takes the state lock, first reading the devices file again if it changed. */

@@ -23,6 +23,7 @@ enum /* ElApiErrorCode */
     EL_BUFFER_SHORTAGE = 2,
     EL_TRANSMISSION_ID_NOT_AVAILABLE = 3,
     EL_OTA_DATA_UNCOMPLETE = 8,
+    EL_OTA_SAVE_FAILED = 9,
     EL_INVALID_PARAMETER = 10,
 };
 
@@ -448,13 +449,16 @@ static int send_firmware(uint32_t transmission_id, const uint8_t *data, uint32_t
         plus_link *link = find_link(transmission_id);
         fwstub_child *child = NULL;
         fwstub_device *device = link ? link_device(link, &child) : NULL;
-        if (device && percent > 100)
+        int refused = device && device->refuse;
+        if (device && !refused && percent > 100)
             fwstub_set_version(device, child, file_version);
         fwstub_unlock();
         if (!link)
             return EL_TRANSMISSION_ID_NOT_AVAILABLE;
         if (!device)
             return EL_INVALID_STATUS;
+        if (refused)
+            return EL_OTA_SAVE_FAILED;
         if (percent > 100)
             return EL_SUCCESS;
         if (callback)
