@@ -1,21 +1,17 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using FwUpdateTool.Controls;
 using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update;
-using FwUpdateTool.Properties;
 using Xunit;
+using static FwUpdateTool.Tests.MainFormDriver;
 
 namespace FwUpdateTool.Tests
 {
     public class UpdatingTests
     {
-        private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-
         /// <summary>The percent label of one device's transfer, as the stand-in reports it in 5 % steps.</summary>
         private static readonly string[] Transfer = Enumerable.Range(1, 20).Select(step => step * 5 + "%").ToArray();
 
@@ -228,11 +224,6 @@ namespace FwUpdateTool.Tests
             return percents;
         }
 
-        private static string Text(string key)
-        {
-            return ResourceCatalog.GetLocalizedText(key, CultureInfo.CurrentUICulture.TwoLetterISOLanguageName != "ja");
-        }
-
         private static byte[] Resource(string name)
         {
             using (Stream stream = typeof(MainForm).Assembly.GetManifestResourceStream("FwUpdateTool.EmbeddedFiles.Firmware." + name))
@@ -241,11 +232,6 @@ namespace FwUpdateTool.Tests
                 stream.CopyTo(copy);
                 return copy.ToArray();
             }
-        }
-
-        private static object Invoke(object form, string method, params object[] arguments)
-        {
-            return typeof(MainForm).GetMethod(method, Private).Invoke(form, arguments);
         }
     }
 }
