@@ -743,10 +743,12 @@ namespace FwUpdateTool
 
             if (page == ScreenPage.Preparation)
             {
-                // Entering the preparation page lifts the update freeze and forgets the dongle
-                // version result, so monitoring can restart and re-check the dongle.
+                // Entering the preparation page lifts the update freeze, takes up the child state
+                // the stopped monitor reports, and forgets the dongle version result, so
+                // monitoring can restart and re-check the dongle.
                 _bridgeEUpdatePending = false;
                 InvalidateBridgeEDongleVersionCache();
+                OnBridgeEConnectionChanged();
                 UpdatePreparationScreenState();
             }
             else if (page == ScreenPage.Complete)

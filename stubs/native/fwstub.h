@@ -59,6 +59,13 @@ void fwstub_set_session(fwstub_device *device, fwstub_child *child, uint32_t ses
 void fwstub_win32_presence_changed(const char *path, int arrived);
 void fwstub_plus_child_changed(const char *dongle_path, uint8_t addr_type, const uint8_t mac[6], int connected);
 
+/* Mono (win32.c): the application domain of the calling program thread (NULL outside Mono), and the
+ * library's own thread attached to a domain for one call into the program, then detached again: a
+ * thread Mono attached by itself on such a call would be kept, and waited for when the program ends. */
+void *fwstub_mono_domain(void);
+void *fwstub_mono_attach(void *domain);
+void fwstub_mono_detach(void *thread);
+
 /* Helpers */
 void fwstub_utf16_to_utf8(const uint16_t *in, char *out, int out_size);
 int fwstub_utf8_to_utf16(const char *in, uint16_t *out, int out_chars);

@@ -72,6 +72,7 @@ typedef struct
     int through_child;
     uint8_t child_mac[6];       /* most significant byte first, as in the devices file */
     protocol_event_callback callback;
+    void *callback_domain; /* the Mono application domain of the code that set the callback */
     int monitoring;
 } plus_link;
 
@@ -334,6 +335,7 @@ static int operate_dongle(plus_link *link, uint16_t function, uint8_t *data, uin
         if (!data || length != sizeof(void *))
             return EL_INVALID_PARAMETER;
         memcpy(&link->callback, data, sizeof(void *));
+        link->callback_domain = fwstub_mono_domain();
         return EL_SUCCESS;
     case 0x3007:
         link->monitoring = 1;
@@ -492,17 +494,26 @@ int operate_cmd(void *device, uint32_t transmission_id, uint16_t function_id, vo
 void fwstub_plus_child_changed(const char *dongle_path, uint8_t addr_type, const uint8_t mac[6], int connected)
 {
     protocol_event_callback callbacks[64];
+    void *domains[64];
     int count = 0;
     fwstub_lock();
     for (size_t i = 0; i < sizeof(links) / sizeof(links[0]); i++)
         if (links[i].id && links[i].callback && links[i].monitoring && !links[i].through_child &&
             fwstub_strcaseeq(links[i].path, dongle_path))
+        {
+            domains[count] = links[i].callback_domain;
             callbacks[count++] = links[i].callback;
+        }
     fwstub_unlock();
 
-    /* BT connect/disconnect event: address type, MAC as the dongle stores it, result */
+    /* BT connect/disconnect event: address type, MAC as the dongle stores it, result. Called from the
+     * watcher thread, attached to Mono for each call only. */
     uint8_t event[8] = {addr_type};
     reverse_mac(mac, event + 1);
     for (int i = 0; i < count; i++)
+    {
+        void *thread = fwstub_mono_attach(domains[i]);
         callbacks[i](0, sizeof(event), connected ? 6 : 7, event);
+        fwstub_mono_detach(thread);
+    }
 }

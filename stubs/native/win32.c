@@ -494,19 +494,35 @@ static void *xplatui_method(const char *name, int param_count)
     return klass ? mono.class_get_method_from_name(klass, name, param_count) : NULL;
 }
 
-/* From a thread of this library: it is attached to Mono for the call only, in the application
- * domain whose XplatUI knows the window. */
+void *fwstub_mono_domain(void)
+{
+    pthread_once(&mono_once, find_mono);
+    return mono_found ? mono.domain_get() : NULL;
+}
+
+void *fwstub_mono_attach(void *domain)
+{
+    return domain ? mono.thread_attach(domain) : NULL;
+}
+
+void fwstub_mono_detach(void *thread)
+{
+    if (thread)
+        mono.thread_detach(thread);
+}
+
+/* From a thread of this library, in the application domain whose XplatUI knows the window. */
 static void post_message(void *domain, void *hwnd, int32_t message, intptr_t wparam, void *lparam)
 {
     if (!domain)
         return;
-    void *thread = mono.thread_attach(domain);
+    void *thread = fwstub_mono_attach(domain);
     void *method = xplatui_method("PostMessage", 4);
     void *exception = NULL;
     void *args[] = {&hwnd, &message, &wparam, &lparam};
     if (method)
         mono.runtime_invoke(method, NULL, args, &exception);
-    mono.thread_detach(thread);
+    fwstub_mono_detach(thread);
 }
 
 /* From a thread of the program, which Mono already knows. */
@@ -853,8 +869,7 @@ void *RegisterDeviceNotificationW(void *recipient, const void *filter, uint32_t 
         return NULL;
     }
 
-    pthread_once(&mono_once, find_mono);
-    void *domain = mono_found ? mono.domain_get() : NULL;
+    void *domain = fwstub_mono_domain();
 
     fwstub_lock();
     for (int r = 0; r < MAX_REGISTRATIONS && !handle; r++)

@@ -75,26 +75,37 @@ namespace FwUpdateTool.Tests
             }
         }
 
-        [Fact]
-        public void ContinueShowsTheNewVersionAsLatestAndFinishCloses()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void ContinueShowsTheNewVersionAsLatestAndFinishCloses(bool bridgeEChild)
         {
-            using (new DevicesFile(DevicesFile.Mouse("1.1.0"), DevicesFile.Dongle("1.2.0")))
+            // Only the dongle is behind, or only the Bridge E child, read once its monitor restarts.
+            string[] lines = bridgeEChild
+                ? new[] { DevicesFile.Dongle("1.3.0", childConnected: true) }
+                : new[] { DevicesFile.Mouse("1.1.0"), DevicesFile.Dongle("1.2.0") };
+            using (new DevicesFile(lines))
             using (var driver = new MainFormDriver())
             {
                 Start(driver);
-                Assert.True(driver.PumpUntil(() => driver.Page == "Complete" && driver.Find<Button>("btnBack").Enabled));
+                Assert.True(driver.PumpUntil(() => driver.Page == "Complete" && driver.Find<Button>("btnBack").Enabled, 30000));
+                // The devices are held busy for a second, so the child monitor restarts late.
+                var hardwareLock = (System.Threading.ReaderWriterLockSlim)typeof(MainForm).GetField("_plusHardwareLockSlim", Private).GetValue(driver.Form);
+                hardwareLock.EnterWriteLock();
                 driver.Click("btnBack");
+                driver.PumpUntil(() => false, 1000);
+                hardwareLock.ExitWriteLock();
 
                 Assert.Equal("Preparation", driver.Page);
-                var card = driver.Find<DeviceStatusCard>("cardDevice2");
-                Assert.True(driver.PumpUntil(() => card.VersionText == "v1.3.0"));
+                var card = driver.Find<DeviceStatusCard>(bridgeEChild ? "cardDevice1" : "cardDevice2");
+                Assert.True(driver.PumpUntil(() => card.VersionText == (bridgeEChild ? "v1.1.0" : "v1.3.0")));
                 Assert.Equal(Text("NoticeLatest"), card.NoticeText);
 
-                // A devices file of its own puts the dongle back at 1.2.0 for a second run.
-                using (new DevicesFile(DevicesFile.Mouse("1.1.0"), DevicesFile.Dongle("1.2.0")))
+                // A devices file of its own puts the device back for a second run.
+                using (new DevicesFile(lines))
                 {
                     driver.Click("btnNext");
-                    Assert.True(driver.PumpUntil(() => driver.Page == "Complete" && driver.Find<Button>("btnNext").Enabled));
+                    Assert.True(driver.PumpUntil(() => driver.Page == "Complete" && driver.Find<Button>("btnNext").Enabled, 30000));
                     driver.Click("btnNext");
                     Assert.True(driver.Form.IsDisposed);
                 }
