@@ -110,6 +110,10 @@ namespace FwUpdateTool.Tests
 
             Form.Dispose();
             Pump();
+            // A Bridge E monitor whose start was still running when the form closed starts afterwards
+            // and keeps its link to the stand-in, which the next test's form shares: it is stopped here.
+            PumpUntil(() => !(bool)typeof(MainForm).GetField("_bridgeEStarting", Private).GetValue(Form));
+            ((IDisposable)typeof(MainForm).GetField("_bridgeEMonitor", Private).GetValue(Form))?.Dispose();
         }
     }
 }
