@@ -435,12 +435,13 @@ namespace FwUpdateTool
             }
 
 
-            string actualVersionText = GetDeviceVersionText(slotNumber);
-            card.BatteryText = GetDeviceBatteryText(slotNumber);
             // Started without awaiting. The card shows cached values now and is redrawn when the
             // read completes. Later calls with the same key return early, so the refresh does not
-            // loop.
+            // loop. The values are read after the start: a read that completes at once has already
+            // redrawn the card, and its values must not be overwritten with the older ones.
             _ = RefreshDeviceVersionTextAsync(slotNumber);
+            string actualVersionText = GetDeviceVersionText(slotNumber);
+            card.BatteryText = GetDeviceBatteryText(slotNumber);
 
             switch (ResolveConnectedState(slotNumber))
             {
