@@ -204,7 +204,7 @@ namespace FwUpdateTool
                     FileName = mouseAssistantPath,
                     Arguments = MouseAssistantUninstallArgument,
                     UseShellExecute = false
-                });
+                })?.Dispose();
                 return true;
             }
             catch (Exception)

@@ -35,10 +35,6 @@ namespace FwUpdateTool
                 return;
             }
 
-            // Set before extraction, so a failed extraction or SetDllDirectory is never retried on
-            // a later call; the process stays without the native directory.
-            _initialized = true;
-
             // %LOCALAPPDATA%\FwUpdateTool\native\ をメインキャッシュに指定する
             string localAppData = System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData);
             string nativeCacheDir = Path.Combine(localAppData, "FwUpdateTool", "native");
@@ -59,6 +55,10 @@ namespace FwUpdateTool
                 // than failing later at the first native call.
                 throw new System.InvalidOperationException("Failed to configure native DLL directory.");
             }
+
+            // Set only once extraction and SetDllDirectory have succeeded, so a failed call is
+            // tried again by the next one.
+            _initialized = true;
         }
 
         /// <summary>

@@ -16,6 +16,11 @@ namespace FwUpdateTool.Controls
         private readonly Label lblNoticeText;
 
         private DeviceNoticeStyle noticeStyle = DeviceNoticeStyle.Warning;
+        /// <summary>
+        /// The icon's own visibility as the style sets it; Visible reads false while the card or
+        /// its form is hidden, which would lay the notice out without its icon.
+        /// </summary>
+        private bool noticeIconShown;
 
         private static readonly Color DefaultHeaderColor = Color.FromArgb(95, 102, 119);
         private static readonly Color MutedHeaderColor = Color.FromArgb(167, 170, 181);
@@ -233,43 +238,43 @@ namespace FwUpdateTool.Controls
             switch (noticeStyle)
             {
                 case DeviceNoticeStyle.Warning:
-                    picNoticeIcon.Visible = true;
+                    picNoticeIcon.Visible = noticeIconShown = true;
                     noticeIconBackColor = WarningColor;
                     lblNoticeText.ForeColor = WarningColor;
                     SetHeaderColors(MutedHeaderColor, WarningColor, MutedHeaderColor, MutedHeaderColor);
                     break;
                 case DeviceNoticeStyle.Error:
-                    picNoticeIcon.Visible = true;
+                    picNoticeIcon.Visible = noticeIconShown = true;
                     noticeIconBackColor = ErrorColor;
                     lblNoticeText.ForeColor = ErrorColor;
                     SetHeaderColors(MutedHeaderColor, ErrorColor, MutedHeaderColor, MutedHeaderColor);
                     break;
                 case DeviceNoticeStyle.Success:
-                    picNoticeIcon.Visible = true;
+                    picNoticeIcon.Visible = noticeIconShown = true;
                     noticeIconBackColor = DefaultHeaderColor;
                     lblNoticeText.ForeColor = DefaultHeaderColor;
                     SetHeaderColors(DefaultHeaderColor, DefaultHeaderColor, DefaultHeaderColor, DefaultHeaderColor);
                     break;
                 case DeviceNoticeStyle.Info:
-                    picNoticeIcon.Visible = true;
+                    picNoticeIcon.Visible = noticeIconShown = true;
                     noticeIconBackColor = UpdateAvailableColor;
                     lblNoticeText.ForeColor = UpdateAvailableColor;
                     SetHeaderColors(DefaultHeaderColor, DefaultHeaderColor, DefaultHeaderColor, DefaultHeaderColor);
                     break;
                 case DeviceNoticeStyle.UpdateAvailable:
-                    picNoticeIcon.Visible = true;
+                    picNoticeIcon.Visible = noticeIconShown = true;
                     noticeIconBackColor = UpdateAvailableColor;
                     lblNoticeText.ForeColor = UpdateAvailableColor;
                     SetHeaderColors(DefaultHeaderColor, UpdateAvailableColor, UpdateAvailableColor, UpdateAvailableColor);
                     break;
                 case DeviceNoticeStyle.Duplicate:
-                    picNoticeIcon.Visible = true;
+                    picNoticeIcon.Visible = noticeIconShown = true;
                     noticeIconBackColor = WarningColor;
                     lblNoticeText.ForeColor = WarningColor;
                     SetHeaderColors(MutedHeaderColor, WarningColor, MutedHeaderColor, MutedHeaderColor);
                     break;
                 case DeviceNoticeStyle.LowBattery:
-                    picNoticeIcon.Visible = true;
+                    picNoticeIcon.Visible = noticeIconShown = true;
                     noticeIconBackColor = WarningColor;
                     lblNoticeText.ForeColor = WarningColor;
                     SetHeaderColors(DefaultHeaderColor, DefaultHeaderColor, LowBatteryColor, DefaultHeaderColor);
@@ -277,7 +282,7 @@ namespace FwUpdateTool.Controls
                 default:
                     // Unlisted styles hide the icon; noticeIconBackColor keeps its previous value
                     // but is not drawn.
-                    picNoticeIcon.Visible = false;
+                    picNoticeIcon.Visible = noticeIconShown = false;
                     lblNoticeText.ForeColor = DefaultHeaderColor;
                     SetHeaderColors(DefaultHeaderColor, DefaultHeaderColor, DefaultHeaderColor, DefaultHeaderColor);
                     break;
@@ -319,7 +324,7 @@ namespace FwUpdateTool.Controls
             int padding = GetCardPadding();
             int contentWidth = Math.Max(0, cardSize.Width - (padding * 2));
             int noticeTop = cardSize.Height + NoticeTopGap;
-            bool showIcon = picNoticeIcon.Visible;
+            bool showIcon = noticeIconShown;
             bool hasText = !string.IsNullOrWhiteSpace(lblNoticeText.Text);
             int iconWidth = showIcon ? NoticeIconSize : 0;
             // The icon-text gap is used only when both are shown.

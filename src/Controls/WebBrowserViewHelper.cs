@@ -187,7 +187,7 @@ namespace FwUpdateTool.Controls
 
         /// <summary>
         /// The document event gives no browser reference, so the owner is found by document
-        /// identity among registered browsers.
+        /// equality among registered browsers; each Document read gives a new wrapper.
         /// </summary>
         private static WebBrowser FindBrowserByDocument(HtmlDocument document)
         {
@@ -212,7 +212,7 @@ namespace FwUpdateTool.Controls
                         continue;
                     }
 
-                    if (ReferenceEquals(browser.Document, document))
+                    if (browser.Document == document)
                     {
                         return browser;
                     }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using FwUpdateTool.Controls;
 using Xunit;
@@ -58,6 +59,20 @@ namespace FwUpdateTool.Tests
                 Assert.Equal(Text("NoticeDuplicate"), Card(driver, 1).NoticeText);
                 Assert.Equal(Text("PreparationVersionUnknown"), Card(driver, 1).VersionText);
                 Assert.False(driver.Find<IconTextButton>("btnNext").Enabled);
+            }
+        }
+
+        [Fact]
+        public void ANoticeSetBeforeTheCardIsShownKeepsRoomForItsIcon()
+        {
+            using (var form = new Form())
+            {
+                var card = new DeviceStatusCard();
+                form.Controls.Add(card);
+                card.NoticeStyle = DeviceNoticeStyle.UpdateAvailable;
+                card.NoticeText = Text("NoticeUpdatable");
+                form.Show();
+                Assert.True(card.Controls.OfType<Label>().Single().Left >= card.Controls.OfType<PictureBox>().Single().Right);
             }
         }
 

@@ -7,6 +7,8 @@ using System.Threading.Tasks;
 using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e;
 using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.eahp.v1;
 using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.generic;
+using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_er10;
+using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_er10.pairing;
 using FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.update;
 using Xunit;
 
@@ -184,6 +186,7 @@ namespace FwUpdateTool.Tests
             Assert.True(first.SetSession(7).IsSuccess);
             Assert.Equal(7u, first.AcquireSession().SessionId);
             Assert.True(first.ResetData().IsSuccess);
+            Assert.DoesNotContain(nameof(ElApiErrorCode.AppHubInvalidSessionId), first.SetDpiSetting(0, 0, 1).ErrorMessage);
             Assert.True(second.SetSession(8).IsSuccess);
             Assert.False(first.ResetData().IsSuccess);
             Assert.False(first.ResetData(0, EahpResetType.Invalid).IsSuccess);
@@ -204,6 +207,54 @@ namespace FwUpdateTool.Tests
             EahpApi dongle = LinkedEahpApi(hardware, DevicesFile.DonglePath, DongleProduct);
             dongle.SwitchBridgeETarget(new byte[] { 1, 2, 3, 4, 5, 6 }, 0);
             Assert.Contains(nameof(ElApiErrorCode.AppHubInvalidIoPort), dongle.GetDeviceIdentifier().Result.ErrorMessage);
+        }
+
+        private BridgeEDriver LinkedDongleDriver(HardwareService hardware)
+        {
+            Assert.True(hardware.Initialize(DevicesFile.DonglePath, ReportId, DongleProduct, out ShortBindInformation bind));
+            Assert.True(hardware.TryGetPlusFunctionService(bind.transmissionId, out IBridgeEDriverApi api));
+            return (BridgeEDriver)api;
+        }
+
+        [Fact]
+        public void DisposedDongleDriverGetsNoMoreChildEvents()
+        {
+            BridgeEDriver driver = LinkedDongleDriver(new HardwareService(_lock, new object()));
+            int connected = 0, disconnected = 0;
+            driver.DeviceConnected += mac => Interlocked.Increment(ref connected);
+            driver.DeviceDisconnected += mac => Interlocked.Increment(ref disconnected);
+            Assert.True(driver.StartReadMonitoring(DevicesFile.DonglePath, 1));
+            _devices.Write(DevicesFile.Mouse(), DevicesFile.Dongle(childConnected: false));
+            Assert.True(DevicesFile.WaitFor(() => disconnected > 0));
+            int connectedBefore = connected;
+
+            driver.Dispose();
+            _devices.Write(DevicesFile.Mouse(), DevicesFile.Dongle(childConnected: true));
+            Assert.True(DevicesFile.WaitFor(() => _service.GetConnectedBridgeEChildren(DevicesFile.DonglePath, ReportId, DongleProduct, 0x056E, 0x01A1).Count == 1));
+            Thread.Sleep(1000);
+            Assert.Equal(connectedBefore, connected);
+        }
+
+        [Fact]
+        public void ObsoleteChildLookupTargetsTheChildItIsGiven()
+        {
+            _devices.Write(DevicesFile.Mouse(), DevicesFile.Dongle(childConnected: true) + "; child=0,E4:11:22:33:44:77,056E,01A1,1,1.0.9,50");
+            BridgeEDriver driver = LinkedDongleDriver(new HardwareService(_lock, new object()));
+            driver.GetDriverApi(0, new byte[] { 0xE4, 0x11, 0x22, 0x33, 0x44, 0x77 });
+#pragma warning disable CS0618
+            Assert.True(driver.TryGetPlusFunctionViaBridgeE(DongleProduct, ChildMacAsAddressed, 0, out IDriverApi child));
+#pragma warning restore CS0618
+            Assert.Equal(0, child.GetEahpApi().GetDeviceIdentifier().PortDeviceIdentifier.Value.FwVersionPatch);
+        }
+
+        [Fact]
+        public async Task KeypressCompletionWakesItsWaiterAtOnce()
+        {
+            var pairing = new BridgeEPairingState(new BridgeEApiBase());
+            Task<bool> waiting = pairing.WaitForKeypressCompletionAsync(timeoutSeconds: 5);
+            pairing.HandleProtocolEvent(0, 1, 0x13, new byte[] { 0 });
+            Assert.Same(waiting, await Task.WhenAny(waiting, Task.Delay(2000)));
+            Assert.True(await waiting);
         }
 
         [Fact]

@@ -237,7 +237,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.eahp.v1
                 }, structSize
             );
 
-            if (!result.IsSuccess || result.OutputPayload == null || result.OutputPayload.Length < 2)
+            if (!result.IsSuccess || result.OutputPayload == null || result.OutputPayload.Length < structSize)
             {
                 return (result, null);
             }
@@ -1542,7 +1542,8 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.eahp.v1
             var result = Execute(
                 (EahpCommand)EahpCommands.eCmd_setDPISetting, new EahpCommandParameters
                 {
-                    AccessMode = EahpAccessMode.Write, TgtPort = tgtPort, ProfilePosition = profilePosition,
+                    AccessMode = EahpAccessMode.Write, TgtPort = tgtPort, SessionId = SessionId,
+                    ProfilePosition = profilePosition, ProfileRequestType = EahpProfileRequestType.ProfileId,
                     InputPayload = new[] { dpiIndex }
                 }, 1024
             );

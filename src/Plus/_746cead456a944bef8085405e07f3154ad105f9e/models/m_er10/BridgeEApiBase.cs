@@ -104,13 +104,11 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                     if (data[1 + i] != macAddress[i]) { echoedMatch = false; break; }
                 }
             }
-            // The PIN is read little-endian from bytes 7 to 10; requestedCode reads bytes 0 to 3,
-            // which hold the type and the first three MAC bytes.
+            // The PIN is read little-endian from bytes 7 to 10.
             var echoedCode = BitConverter.ToUInt32(data, 7);
-            var requestedCode = BitConverter.ToUInt32(data, 0);
-            // If the echo does not match, a nonzero code is still used; otherwise the value falls
-            // back to requestedCode.
-            pinCode = echoedMatch ? echoedCode : (echoedCode != 0 ? echoedCode : requestedCode);
+            // A reply for another address type or MAC carries no code for this device.
+            if (!echoedMatch) return false;
+            pinCode = echoedCode;
             return true;
         }
 

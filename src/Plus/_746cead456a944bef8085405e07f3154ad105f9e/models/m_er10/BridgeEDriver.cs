@@ -98,8 +98,13 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
             pairingController.PairingUpdate -= onPairingUpdate;
             pairingController.StatusChanged -= onStatusChanged;
             pairingController.ErrorOccurred -= onErrorOccurred;
-            // The callback is cleared before the controller is disposed so no new event reaches it
-            // once disposal starts.
+            // The native side is handed a null callback first, so it no longer calls the delegate
+            // or reads the block once they are released; then the controller is disposed.
+            if (_protocolEventCallbackParamPtr != IntPtr.Zero)
+            {
+                System.Runtime.InteropServices.Marshal.WriteIntPtr(_protocolEventCallbackParamPtr, IntPtr.Zero);
+                bridgeEApiBase.SetReadEventCallback(derivedContext.HidDeviceInstancePath, derivedContext.TransmissionId, _protocolEventCallbackParamPtr, (uint)IntPtr.Size);
+            }
             CleanupProtocolEventCallback();
             pairingController.Dispose();
         }
@@ -469,7 +474,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
 
             if (typeof(T) == typeof(IDriverApi))
             {
-                service = (T)(object)new DriverApi(this, derivedContext);
+                service = (T)(object)GetDriverApi(addressType, macAddress);
                 return true;
             }
 

@@ -61,7 +61,8 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
         /// Starts at 0 with a maximum of 1, so it works as an auto-reset wake-up flag, not a
         /// counter. Several keypress events that arrive before anyone waits collapse into one
         /// signal. Waiters must therefore compare KeypressCount themselves rather than count
-        /// signals.
+        /// signals. The events that end a wait (clear, completed, timeout, pairing failure)
+        /// signal it too, so a sleeping waiter sees them at once.
         /// </summary>
         private readonly SemaphoreSlim _keypressSemaphore = new SemaphoreSlim(0, 1);
 
@@ -140,6 +141,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                         _state.PairingFail = true;
                         PairingUpdate?.Invoke(PairingEventType.Completed, false);
                         Monitor.PulseAll(_stateLock);
+                        if (_keypressSemaphore.CurrentCount == 0) _keypressSemaphore.Release();
                         break;
 
                     case 0x0F: // SECURITY_PROCESS
@@ -179,6 +181,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                         _state.PairingFail = true;  // Mark as failed to stop keypress monitoring
                         PairingUpdate?.Invoke(PairingEventType.Completed, false);
                         Monitor.PulseAll(_stateLock);
+                        if (_keypressSemaphore.CurrentCount == 0) _keypressSemaphore.Release();
                         break;
 
                     case 0x13: // KEYPRESS_COMPLETED (Success)
@@ -186,6 +189,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                         _state.KeypressCompleted = true;
                         PairingUpdate?.Invoke(PairingEventType.Completed, true);
                         Monitor.PulseAll(_stateLock);
+                        if (_keypressSemaphore.CurrentCount == 0) _keypressSemaphore.Release();
                         break;
 
                     case 0x14: // KEYPRESS_TIMEOUT
@@ -193,6 +197,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                         _state.KeypressTimeout = true;
                         PairingUpdate?.Invoke(PairingEventType.Timeout, null);
                         Monitor.PulseAll(_stateLock);
+                        if (_keypressSemaphore.CurrentCount == 0) _keypressSemaphore.Release();
                         break;
 
                     default:
@@ -621,7 +626,8 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                 // Wait for keypress event (0x11) or timeout
                 try
                 {
-                    // Semaphore.WaitAsync releases only when the keypress event handler releases it
+                    // Semaphore.WaitAsync releases only when a keypress entry, clear, completion,
+                    // timeout or pairing failure event releases it
                     bool signaled = await _keypressSemaphore.WaitAsync(remaining);
 
                     if (!signaled)

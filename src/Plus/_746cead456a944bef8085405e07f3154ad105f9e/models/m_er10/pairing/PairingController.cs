@@ -69,6 +69,9 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                     return false;
                 }
 
+                // A manager left by an earlier attempt is stopped and cleaned up before it is replaced.
+                if (_pairingManager != null) await StopPairingCoreAsync().ConfigureAwait(false);
+
                 _deviceInstancePath = devicePath;
                 _isRunning = true;
                 _isScanning = false;
@@ -275,9 +278,13 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
 
         public async Task<bool> PairWithDeviceAsync(string macAddressString, NativeApiFunction.ProductCode productCode, PairingDeviceType deviceType)
         {
+            // Held for the whole flow, so a stop waits for it instead of clearing the path and the
+            // manager under it.
+            await _gate.WaitAsync().ConfigureAwait(false);
             if (_pairingManager == null || _transmissionId <= 0 || string.IsNullOrWhiteSpace(_deviceInstancePath))
             {
                 Log("Pairing not initialized");
+                _gate.Release();
                 return false;
             }
 
@@ -285,6 +292,7 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
             if (pairingManager == null)
             {
                 Log("Pairing manager reference lost");
+                _gate.Release();
                 return false;
             }
 
@@ -433,6 +441,10 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
                 await Task.Delay(500);
                 StatusChanged?.Invoke("Ready");
                 return false;
+            }
+            finally
+            {
+                _gate.Release();
             }
         }
 
@@ -590,6 +602,8 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
 
         public void Dispose()
         {
+            // Stops monitoring and cleans up a pairing manager that is still active.
+            if (_pairingManager != null) StopPairingCoreAsync().GetAwaiter().GetResult();
             _pairingBeginTcs?.TrySetCanceled();
             _pairingBeginTcs = null;
             _scanTimer?.Dispose();
