@@ -98,13 +98,8 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
             pairingController.PairingUpdate -= onPairingUpdate;
             pairingController.StatusChanged -= onStatusChanged;
             pairingController.ErrorOccurred -= onErrorOccurred;
-            // The native side is handed a null callback first, so it no longer calls the delegate
-            // or reads the block once they are released; then the controller is disposed.
-            if (_protocolEventCallbackParamPtr != IntPtr.Zero)
-            {
-                System.Runtime.InteropServices.Marshal.WriteIntPtr(_protocolEventCallbackParamPtr, IntPtr.Zero);
-                bridgeEApiBase.SetReadEventCallback(derivedContext.HidDeviceInstancePath, derivedContext.TransmissionId, _protocolEventCallbackParamPtr, (uint)IntPtr.Size);
-            }
+            // The callback is cleared before the controller is disposed so no new event reaches it
+            // once disposal starts.
             CleanupProtocolEventCallback();
             pairingController.Dispose();
         }
@@ -150,6 +145,10 @@ namespace FwUpdateTool.Plus._746cead456a944bef8085405e07f3154ad105f9e.models.m_e
         {
             if (_protocolEventCallbackParamPtr != IntPtr.Zero)
             {
+                // The native side is handed a null callback first, so it no longer calls the
+                // delegate or reads the block once they are released.
+                System.Runtime.InteropServices.Marshal.WriteIntPtr(_protocolEventCallbackParamPtr, IntPtr.Zero);
+                bridgeEApiBase.SetReadEventCallback(derivedContext.HidDeviceInstancePath, derivedContext.TransmissionId, _protocolEventCallbackParamPtr, (uint)IntPtr.Size);
                 System.Runtime.InteropServices.Marshal.FreeHGlobal(_protocolEventCallbackParamPtr);
                 _protocolEventCallbackParamPtr = IntPtr.Zero;
             }
