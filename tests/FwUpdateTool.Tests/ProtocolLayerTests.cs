@@ -168,19 +168,19 @@ namespace FwUpdateTool.Tests
             Assert.False(await _service.TryExecuteResetData(DevicesFile.SecondMousePath, ReportId, MouseProduct));
         }
     
-        private EahpApi LinkedEahpApi(HardwareService hardware, string path, NativeApiFunction.ProductCode productCode)
+        private T LinkedService<T>(HardwareService hardware, string path, NativeApiFunction.ProductCode productCode)
         {
             Assert.True(hardware.Initialize(path, ReportId, productCode, out ShortBindInformation bind));
-            Assert.True(hardware.TryGetPlusFunctionService(bind.transmissionId, out IDriverApi api));
-            return api.GetEahpApi();
+            Assert.True(hardware.TryGetPlusFunctionService(bind.transmissionId, out T service));
+            return service;
         }
 
         [Fact]
         public void WritesNeedTheSessionLastSet()
         {
             var hardware = new HardwareService(_lock, new object());
-            EahpApi first = LinkedEahpApi(hardware, DevicesFile.MousePath, MouseProduct);
-            EahpApi second = LinkedEahpApi(hardware, DevicesFile.MousePath, MouseProduct);
+            EahpApi first = LinkedService<IDriverApi>(hardware, DevicesFile.MousePath, MouseProduct).GetEahpApi();
+            EahpApi second = LinkedService<IDriverApi>(hardware, DevicesFile.MousePath, MouseProduct).GetEahpApi();
 
             Assert.Contains(nameof(ElApiErrorCode.AppHubInvalidSessionId), first.ResetData().ErrorMessage);
             Assert.True(first.SetSession(7).IsSuccess);
@@ -196,7 +196,7 @@ namespace FwUpdateTool.Tests
         public void FilteredCommandsAreNotSentAndDeviceErrorsMapByName()
         {
             var hardware = new HardwareService(_lock, new object());
-            EahpApi mouse = LinkedEahpApi(hardware, DevicesFile.MousePath, MouseProduct);
+            EahpApi mouse = LinkedService<IDriverApi>(hardware, DevicesFile.MousePath, MouseProduct).GetEahpApi();
             Assert.Contains((ushort)EahpCommand.CsCPortPowerStatus, mouse.GetAvailableCommands().Commands);
             Assert.True(mouse.GetPowerStatus().Result.IsSuccess);
 
@@ -204,22 +204,15 @@ namespace FwUpdateTool.Tests
             Assert.Null(mouse.GetPowerStatus().PowerStatus);
             Assert.Contains("(-1)", mouse.GetPowerStatus().Result.ErrorMessage);
 
-            EahpApi dongle = LinkedEahpApi(hardware, DevicesFile.DonglePath, DongleProduct);
+            EahpApi dongle = LinkedService<IDriverApi>(hardware, DevicesFile.DonglePath, DongleProduct).GetEahpApi();
             dongle.SwitchBridgeETarget(new byte[] { 1, 2, 3, 4, 5, 6 }, 0);
             Assert.Contains(nameof(ElApiErrorCode.AppHubInvalidIoPort), dongle.GetDeviceIdentifier().Result.ErrorMessage);
-        }
-
-        private BridgeEDriver LinkedDongleDriver(HardwareService hardware)
-        {
-            Assert.True(hardware.Initialize(DevicesFile.DonglePath, ReportId, DongleProduct, out ShortBindInformation bind));
-            Assert.True(hardware.TryGetPlusFunctionService(bind.transmissionId, out IBridgeEDriverApi api));
-            return (BridgeEDriver)api;
         }
 
         [Fact]
         public void DisposedDongleDriverGetsNoMoreChildEvents()
         {
-            BridgeEDriver driver = LinkedDongleDriver(new HardwareService(_lock, new object()));
+            BridgeEDriver driver = (BridgeEDriver)LinkedService<IBridgeEDriverApi>(new HardwareService(_lock, new object()), DevicesFile.DonglePath, DongleProduct);
             int connected = 0, disconnected = 0;
             driver.DeviceConnected += mac => Interlocked.Increment(ref connected);
             driver.DeviceDisconnected += mac => Interlocked.Increment(ref disconnected);
@@ -239,7 +232,7 @@ namespace FwUpdateTool.Tests
         public void ObsoleteChildLookupTargetsTheChildItIsGiven()
         {
             _devices.Write(DevicesFile.Mouse(), DevicesFile.Dongle(childConnected: true) + "; child=0,E4:11:22:33:44:77,056E,01A1,1,1.0.9,50");
-            BridgeEDriver driver = LinkedDongleDriver(new HardwareService(_lock, new object()));
+            BridgeEDriver driver = (BridgeEDriver)LinkedService<IBridgeEDriverApi>(new HardwareService(_lock, new object()), DevicesFile.DonglePath, DongleProduct);
             driver.GetDriverApi(0, new byte[] { 0xE4, 0x11, 0x22, 0x33, 0x44, 0x77 });
 #pragma warning disable CS0618
             Assert.True(driver.TryGetPlusFunctionViaBridgeE(DongleProduct, ChildMacAsAddressed, 0, out IDriverApi child));
